@@ -12,6 +12,11 @@ namespace BoardSide.Tests
     /// </summary>
     internal static class Parts
     {
+        // The parts keep their data under LocalApplicationData, which Mono takes from
+        // XDG_DATA_HOME; it points at a temporary folder before any test runs a part, so real
+        // saved data is left alone.
+        static Parts() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", TemporaryFolder()); }
+
         /// <summary>
         /// This test build sits at tests/bin/{configuration}/net48, and each part's at
         /// {part}/bin/{configuration}/net48.

@@ -10,6 +10,9 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
+        // A page starts white, as the renderer's does.
+        public WebView2() { BackColor = Color.White; ForeColor = Color.Black; }
+
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Uri Source { get; internal set; }
 
