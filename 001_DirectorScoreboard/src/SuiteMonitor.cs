@@ -22,7 +22,7 @@ class SuiteMonitor
     /// Rejects any entry whose path resolves outside root, such as "../x". Adding the separator to
     /// the prefix stops a sibling folder like "Tablet-Monitor2" from passing the test.
     /// </summary>
-    static string Destination(ZipArchiveEntry entry)
+    static string Destination(ZipArchiveEntry entry,string root)
     {
         string path=Path.GetFullPath(Path.Combine(root,entry.FullName));
         if(!path.StartsWith(Path.GetFullPath(root)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("Invalid package path.");
@@ -42,28 +42,33 @@ class SuiteMonitor
     /// overwritten. Directory entries (empty Name), files not yet present and unchanged files are
     /// skipped.
     /// </summary>
-    internal static void PreflightPayload(ZipArchive zip)
+    internal static void PreflightPayload(ZipArchive zip){PreflightPayload(zip,root,"Tablet Monitor");}
+    /// <summary>
+    /// The same steps for any product's root; SuiteBroadcast installs the Broadcast through them.
+    /// </summary>
+    internal static void PreflightPayload(ZipArchive zip,string root,string product)
     {
         foreach(ZipArchiveEntry entry in zip.Entries)
         {
-            string path=Destination(entry);
+            string path=Destination(entry,root);
             if(string.IsNullOrEmpty(entry.Name)||!File.Exists(path)||Same(entry,path))continue;
             // Opening for write with FileShare.Read throws IOException while another process has
             // the file open.
             try{using(new FileStream(path,FileMode.Open,FileAccess.Write,FileShare.Read)){}}
-            catch(IOException){throw new IOException("Close Tablet Monitor and its windows, then retry installation. A file is still open: "+entry.Name);}
+            catch(IOException){throw new IOException("Close "+product+" and its windows, then retry installation. A file is still open: "+entry.Name);}
         }
     }
     /// <summary>
     /// Only files whose content differs are rewritten, and File.Create truncates them. Directory
     /// entries only create folders.
     /// </summary>
-    static void InstallPayload(ZipArchive zip)
+    static void InstallPayload(ZipArchive zip){InstallPayload(zip,root,"Tablet Monitor");}
+    internal static void InstallPayload(ZipArchive zip,string root,string product)
     {
-        PreflightPayload(zip);
+        PreflightPayload(zip,root,product);
         foreach(ZipArchiveEntry entry in zip.Entries)
         {
-            string path=Destination(entry);
+            string path=Destination(entry,root);
             if(string.IsNullOrEmpty(entry.Name)){Directory.CreateDirectory(path);continue;}
             if(Same(entry,path))continue;
             // The archive need not hold a directory entry for every parent folder.
@@ -152,11 +157,12 @@ class SuiteMonitor
     /// Late-bound COM through WScript.Shell. Save overwrites an existing shortcut of the same name.
     /// ",0" selects the first icon in the exe.
     /// </summary>
-    static void Shortcut(string folder)
+    static void Shortcut(string folder){Shortcut(folder,root,"BoardSide Tablet Monitor","View connected BoardSide tablets — Created by Rensaria Designs");}
+    internal static void Shortcut(string folder,string root,string product,string description)
     {
         object shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-        object link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{Path.Combine(folder,"BoardSide Tablet Monitor.lnk")});
-        foreach(string[] pair in new[]{new[]{"TargetPath",Path.Combine(root,"BoardSide Tablet Monitor.exe")},new[]{"WorkingDirectory",root},new[]{"Description","View connected BoardSide tablets — Created by Rensaria Designs"},new[]{"IconLocation",Path.Combine(root,"BoardSide Tablet Monitor.exe")+",0"}})
+        object link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{Path.Combine(folder,product+".lnk")});
+        foreach(string[] pair in new[]{new[]{"TargetPath",Path.Combine(root,product+".exe")},new[]{"WorkingDirectory",root},new[]{"Description",description},new[]{"IconLocation",Path.Combine(root,product+".exe")+",0"}})
         {
             link.GetType().InvokeMember(pair[0],BindingFlags.SetProperty,null,link,new object[]{pair[1]});
         }
