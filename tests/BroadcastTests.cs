@@ -1,8 +1,12 @@
 extern alias Broadcast;
+using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using DataMigration = Broadcast::DirectorScoreboard.DataMigration;
+using MainWindow = Broadcast::DirectorScoreboard.MainWindow;
 using Program = Broadcast::DirectorScoreboard.Program;
 
 namespace BoardSide.Tests
@@ -44,6 +48,39 @@ namespace BoardSide.Tests
                 }
                 finally { service.Kill(); service.WaitForExit(3000); }
             }
+            Assert.False(Program.Healthy());
+        }
+
+        [Fact]
+        public void AWrongHubLinkInBroadcastTwoLeavesBroadcastOneRead()
+        {
+            Directory.CreateDirectory(Program.Data);
+            File.WriteAllText(Path.Combine(Program.Data, "settings.json"), "{\"channels\":{\"main\":{\"eventId\":\"12345\",\"tournament\":\"678\"},"
+                + "\"second\":{\"eventId\":\"222\",\"tournament\":\"333\",\"scorezoneUrl\":\"https://acl.thecornholeapp.com/hub/999/scorezone\"}}}");
+            // The window runs as Program.Main runs it. The stand-in's scripts answer null, so a
+            // Broadcast 1 that is still read stops at waiting for its Scorezone.
+            string shown = null;
+            var thread = new Thread(() =>
+            {
+                using (var signal = new EventWaitHandle(false, EventResetMode.AutoReset))
+                using (var window = new MainWindow(signal))
+                using (var poll = new System.Windows.Forms.Timer { Interval = 250 })
+                {
+                    var status = window.Controls.OfType<Label>().Single();
+                    var until = DateTime.UtcNow.AddSeconds(20);
+                    poll.Tick += delegate
+                    {
+                        shown = status.Text;
+                        if (shown.StartsWith("Broadcast 1: Waiting") || DateTime.UtcNow > until) Application.ExitThread();
+                    };
+                    poll.Start();
+                    Application.Run(window);
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            Assert.Equal("Broadcast 1: Waiting for ACL Scorezone to load…", shown);
             Assert.False(Program.Healthy());
         }
 

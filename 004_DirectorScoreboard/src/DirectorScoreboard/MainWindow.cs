@@ -625,8 +625,13 @@ namespace DirectorScoreboard
             try
             {
                 var state = await Get("/api/state");
+                // A wrong link in one broadcast is that slot's status, so the other broadcast is
+                // still configured and read.
                 foreach (var slot in readers)
-                    ConfigureSlot(slot, Channel(state, slot.Id), slot.Id == active);
+                {
+                    var config = Channel(state, slot.Id);
+                    try { ConfigureSlot(slot, config, slot.Id == active); } catch (Exception e) { slot.Status = e.Message; }
+                }
                 await Task.WhenAll(ReadSlot(first), ReadSlot(second));
                 // State is fetched again after ingest so that result and stats jobs reflect what
                 // this tick's live reads just produced.
