@@ -63,21 +63,21 @@ namespace DirectorScoreboard
                 Padding = new Padding(10, 7, 0, 0),
                 BackColor = System.Drawing.Color.FromArgb(18, 28, 37)
             };
-            AddButton(actions, "Scoreboard", new Action(() => tabs.SelectedTab = controlPage));
-            openButton = AddButton(actions, "Open reader 1", new Action(() => OpenConfigured(Active)));
-            AddButton(actions, "Refresh selected ACL", new Action(delegate {
+            AddButton(actions, "Scoreboard", () => tabs.SelectedTab = controlPage);
+            openButton = AddButton(actions, "Open reader 1", () => OpenConfigured(Active));
+            AddButton(actions, "Refresh selected ACL", delegate {
                 var target = Active; if (target.View.CoreWebView2 != null) { target.View.Reload(); tabs.SelectedTab = target.Page; }
-            }));
-            copyButton = AddButton(actions, "Copy OBS 1 address", new Action(delegate {
+            });
+            copyButton = AddButton(actions, "Copy OBS 1 address", delegate {
                 Clipboard.SetText(Program.OverlayAddress(active));
                 copyFeedbackUntil = DateTime.UtcNow.AddSeconds(4);
                 copyButton.Text = "Copied OBS " + (active == "main" ? "1" : "2") + "!";
                 copyButton.BackColor = System.Drawing.Color.FromArgb(23, 105, 78);
                 status.Text = Active.Label + " OBS address copied. Browser Source: 1920 × 1080.";
-            }));
-            AddButton(actions, "Help", new Action(delegate {
+            });
+            AddButton(actions, "Help", delegate {
                 if (controlsView.CoreWebView2 != null) { controlsView.CoreWebView2.Navigate(Program.Address + "/setup"); tabs.SelectedTab = controlPage; }
-            }));
+            });
 
             status.Dock = DockStyle.Bottom; status.Height = 35;
             status.Padding = new Padding(13, 8, 0, 0);
