@@ -429,8 +429,7 @@ namespace DirectorScoreboard
             // Hub feeds, unconfigured slots and slots mid-navigation are not read.
             if (slot.HubUrl != "" || slot.Configured == "" || slot.Navigating) return;
             try {
-                var initialSource = slot.View.Source == null ? "" : slot.View.Source.AbsoluteUri;
-                var initialUrl = initialSource;
+                var initialUrl = slot.View.Source == null ? "" : slot.View.Source.AbsoluteUri;
                 if (!Program.IsReader(initialUrl, slot.EventId, slot.Tournament)) {
                     slot.Status = "Sign in here if needed, then open this broadcast's reader to return to the tournament.";
                     return;
@@ -452,8 +451,7 @@ namespace DirectorScoreboard
                 // Data for another event or tournament is discarded silently.
                 if (Field(data, "eventId") != slot.EventId || Field(data, "tournament") != slot.Tournament) return;
                 data["channel"] = slot.Id; data["tab"] = "embedded-reader:" + slot.Id; data["transport"] = "embedded";
-                var payload = new StringContent(Program.Json.Serialize(data), System.Text.Encoding.UTF8, "application/json");
-                using (payload)
+                using (var payload = new StringContent(Program.Json.Serialize(data), System.Text.Encoding.UTF8, "application/json"))
                 using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, Program.Address + "/api/ingest"))
                 {
                     request.Headers.Add("X-Score-Key", key);
@@ -585,8 +583,7 @@ namespace DirectorScoreboard
 
         async Task PostResult(string path, Dictionary<string, object> payload)
         {
-            var body = new StringContent(Program.Json.Serialize(payload), System.Text.Encoding.UTF8, "application/json");
-            using (body)
+            using (var body = new StringContent(Program.Json.Serialize(payload), System.Text.Encoding.UTF8, "application/json"))
             using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, Program.Address + path))
             {
                 request.Headers.Add("X-Score-Key", key);
