@@ -245,7 +245,8 @@ namespace DirectorScoreboard
                     await reader.ResultView.EnsureCoreWebView2Async(environment);
                     ConfigureResultView(reader);
                     reader.ResultView.Visible = false;
-                    reader.View.BringToFront();                }
+                    reader.View.BringToFront();
+                }
                 tabs.SelectedTab = controlPage;
                 controlsView.CoreWebView2.WebMessageReceived += async delegate(object s, CoreWebView2WebMessageReceivedEventArgs e) {
                     // Messages are accepted only from the local root page. Other local pages
@@ -497,17 +498,17 @@ namespace DirectorScoreboard
             if (job == null) { slot.ResultJob = ""; return; }
             string token = Field(job, "requestId"), phase = Field(job, "phase"), search = Field(job, "search");
             var mode = statsPreferred ? "details:" : "history:";
-            var job2 = mode + token + ":" + phase;
+            var resultJob = mode + token + ":" + phase;
             if (slot.Configured == "" || slot.ResultView.CoreWebView2 == null) return;
             var now = DateTime.UtcNow;
             // A new job, or a sent job whose retry time has passed, resets all per-job state. For
-            // example, job2 = "history:abc:final" differs from "history:abc:baseline", so the
+            // example, resultJob = "history:abc:final" differs from "history:abc:baseline", so the
             // result view is reloaded.
-            if (slot.ResultJob != job2 || (slot.ResultSent && now >= slot.ResultRetryAt)) {
+            if (slot.ResultJob != resultJob || (slot.ResultSent && now >= slot.ResultRetryAt)) {
                 // Moving from "watch" to "final" for the same stats token keeps the already-open
                 // page and skips the reload.
                 var automatic = statsPreferred && phase == "final" && slot.ResultJob == "details:" + token + ":watch";
-                slot.ResultJob = job2; slot.ResultSent = false; slot.ResultSignature = ""; slot.SearchAt = DateTime.MinValue;
+                slot.ResultJob = resultJob; slot.ResultSent = false; slot.ResultSignature = ""; slot.SearchAt = DateTime.MinValue;
                 slot.StatsStarted = now;
                 if (!automatic) { slot.ResultNavigating = true; slot.ResultView.CoreWebView2.Navigate(slot.Configured); return; }
             }
@@ -535,7 +536,7 @@ namespace DirectorScoreboard
                     // The page or job may have changed during the awaited script. A stale reading
                     // is dropped rather than posted.
                     if (slot.ResultView.Source == null || slot.ResultView.Source.AbsoluteUri != resultSource ||
-                        slot.ResultJob != job2) return;
+                        slot.ResultJob != resultJob) return;
                     var statsEnvelope = Program.Json.Deserialize<Dictionary<string, object>>(statsJson);
                     if (statsEnvelope == null || !statsEnvelope.ContainsKey("ready") ||
                         !Convert.ToBoolean(statsEnvelope["ready"])) return;
@@ -561,7 +562,7 @@ namespace DirectorScoreboard
                 if (now - slot.SearchAt < TimeSpan.FromSeconds(3)) return;
                 var result = await Script(slot.ResultView, "(()=>{" + parser + ";return DirectorScoreParser.readCompleted(document,location.pathname," + json + ");})()");
                 if (slot.ResultView.Source == null || slot.ResultView.Source.AbsoluteUri != resultSource ||
-                    slot.ResultJob != job2 || !Program.IsReader(resultSource, slot.EventId, slot.Tournament)) return;
+                    slot.ResultJob != resultJob || !Program.IsReader(resultSource, slot.EventId, slot.Tournament)) return;
                 var envelope = Program.Json.Deserialize<Dictionary<string, object>>(result);
                 if (envelope == null || !envelope.ContainsKey("ready") || !Convert.ToBoolean(envelope["ready"]) ||
                     Field(envelope, "eventId") != slot.EventId || Field(envelope, "tournament") != slot.Tournament) return;
@@ -617,7 +618,7 @@ namespace DirectorScoreboard
             // Ticks start only after the second reader's result view exists. Initialize creates
             // the views in order, so this marks the end of setup. The busy flag stops a slow tick
             // from overlapping the next 2-second timer tick.
-            if (busy || readers[1].ResultView.CoreWebView2 == null) return;
+            if (busy || second.ResultView.CoreWebView2 == null) return;
             busy = true;
             try
             {
